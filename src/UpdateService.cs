@@ -58,7 +58,7 @@ sealed class UpdateService {
     }
 
     private async Task EnsureDownloadsAvailableAsync() {
-        using var response = await _client.GetAsync(DownloadMaintenanceUrl);
+        using var response = await _client.GetAsync(Environment.GetEnvironmentVariable("BRHELPER_DOWNLOAD_MAINTENANCE_URL") ?? DownloadMaintenanceUrl);
         if (response.StatusCode == System.Net.HttpStatusCode.ServiceUnavailable)
             throw new DownloadMaintenanceException();
         response.EnsureSuccessStatusCode();
