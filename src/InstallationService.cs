@@ -35,8 +35,10 @@ internal sealed class InstallationService
             throw new InvalidOperationException("Не удалось определить путь к лаунчеру.");
         var launcherPath = Path.Combine(directory, Path.GetFileName(currentLauncher));
         // Only the launcher executable is copied; overwrite lets a reinstall into the same folder
-        // replace an older launcher.
-        File.Copy(currentLauncher, launcherPath, overwrite: true);
+        // replace an older launcher. A launcher that already sits in the chosen folder is not
+        // copied onto itself, as that copy of the running file would fail.
+        if (!string.Equals(Path.GetFullPath(currentLauncher), launcherPath, StringComparison.OrdinalIgnoreCase))
+            File.Copy(currentLauncher, launcherPath, overwrite: true);
         using var key = Registry.CurrentUser.CreateSubKey(RegistryPath);
         // The registry value is written under HKCU only after the copy succeeds, so a failed copy
         // leaves the previous install folder recorded.
